@@ -1,0 +1,33 @@
+using System;
+using System.Management;
+
+namespace FSLogix_Converter
+{
+    /// <summary>
+    /// Console helpers that print in a colour and then restore the default colour, so later output
+    /// from other code is not tinted.
+    /// </summary>
+    public class DebugConsole
+    {
+        public static void WriteLine(string message, ConsoleColor color = ConsoleColor.White)
+        {
+            Console.ForegroundColor = color;
+            Console.WriteLine(message);
+            Console.ResetColor();
+        }
+
+        /// <summary>
+        /// When continueLine is true the text stays on the current line, which lets the progress
+        /// bar redraw in place.
+        /// </summary>
+        public static void Write(string message, bool continueLine = false, ConsoleColor color = ConsoleColor.White)
+        {
+            Console.ForegroundColor = color;
+            if (continueLine)
+                Console.Write(message);
+            else
+                Console.WriteLine(message);
+            Console.ResetColor();
+        }
+    }
+}
