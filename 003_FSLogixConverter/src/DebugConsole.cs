@@ -17,14 +17,14 @@ namespace FSLogix_Converter
         }
 
         /// <summary>
-        /// When continueLine is true the text stays on the current line, which lets the progress
-        /// bar redraw in place.
+        /// When continueLine is true the text is written over the current line from its start, which
+        /// lets the progress bar redraw in place.
         /// </summary>
         public static void Write(string message, bool continueLine = false, ConsoleColor color = ConsoleColor.White)
         {
             Console.ForegroundColor = color;
             if (continueLine)
-                Console.Write(message);
+                Console.Write("\r" + message);
             else
                 Console.WriteLine(message);
             Console.ResetColor();

@@ -91,7 +91,7 @@ namespace FSLogix_Converter
         }
 
         /// <summary>
-        /// Deletes only the top-level entries of target; the source argument is never read.
+        /// Empties target, subfolders included; the source argument is never read.
         /// </summary>
         public static void Purge(DirectoryInfo target, DirectoryInfo source) {
             var itemsToPurge = target.GetFileSystemInfos();
@@ -100,6 +100,8 @@ namespace FSLogix_Converter
                 // Clears read-only and similar flags first, because Delete throws on a read-only
                 // file.
                 item.Attributes = FileAttributes.Normal;
+                if (item is DirectoryInfo directory)
+                    Purge(directory, source);
                 item.Delete();
             }
         }
@@ -119,7 +121,7 @@ namespace FSLogix_Converter
 
         static void Main(string[] args)
         {
-            // Exactly four arguments are required: name or SID, then args[1], args[2] and args[3].
+            // Exactly four arguments are required: name or SID, password, disk size in GB and target.
             if (args.Length != 4)
             {
                 WriteLine("Missing Arguments!\n Format: {[Username] | [SID]} [Password] [Disk Size in (in GB)] [Target Directory]", ConsoleColor.Red);
@@ -128,14 +130,14 @@ namespace FSLogix_Converter
 
             FullUserName = args[0];
             TargetDir = Path.GetFullPath(args[3]);
-            DiskSize = args[1];
+            DiskSize = args[2];
 
-            // If the third argument ends in "vhd", the run takes the copy-through-temp path and
-            // the target folder becomes that argument's directory.
-            if (args[2].EndsWith("vhd"))
+            // If the target ends in "vhd", the run takes the copy-through-temp path and the target
+            // folder becomes that container path's directory.
+            if (args[3].EndsWith("vhd"))
             {
                 CreateDynamicDisk = true;
-                TargetDir = Path.GetDirectoryName(args[2]);
+                TargetDir = Path.GetDirectoryName(TargetDir);
             }
             else if (args.Length == 4)
             {
@@ -171,7 +173,7 @@ namespace FSLogix_Converter
 
             DebugConsole.WriteLine($"Parsing Active Directory attributes for {FullUserName}...");
             string escapedUserName = FullUserName.Replace("\\", "\\\\").Replace("'", "\\'");
-            WMI.Query($"SELECT * FROM Win32_UserAccount WHERE Caption='{escapedUserName}'", Environment.MachineName);
+            WMI.Query($"SELECT * FROM Win32_UserAccount WHERE Caption='{escapedUserName}' OR SID='{escapedUserName}'", Environment.MachineName);
 
             // TargetUser is set as a side effect of WMI.Query. If no account matched, it stays
             // null here and this line throws.
@@ -232,7 +234,7 @@ namespace FSLogix_Converter
 
                 // The credentials are checked only after the copy and unmount, so a wrong password
                 // leaves the container filled but not registered.
-                var sam = NetUser.TestCredentials(FullUserName, args[2]);
+                var sam = NetUser.TestCredentials(FullUserName, args[1]);
                 if (sam != null)
                 {
                 }
