@@ -101,9 +101,9 @@ namespace FSLogix_Converter
                     copiedItems++;
                     DisplayProgress(copiedItems, totalItems);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    // Ignore files that cannot be copied
+                    DebugConsole.WriteLine($"Failed to copy: {e.Message}", ConsoleColor.Red);
                 }
             }
 
@@ -118,9 +118,9 @@ namespace FSLogix_Converter
                     copiedItems++;
                     DisplayProgress(copiedItems, totalItems);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    // Ignore directories that cannot be copied
+                    DebugConsole.WriteLine($"Failed to copy folder {subDirectory.FullName}: {e.Message}", ConsoleColor.Red);
                 }
             }
         }

@@ -31,7 +31,8 @@ namespace FSLogix_Converter
 
                 var managementScope = new ManagementScope(scope, options);
 
-                var objectCollection = new ManagementObjectSearcher(managementScope, new ObjectQuery(queryString)).Get();
+                using var searcher = new ManagementObjectSearcher(managementScope, new ObjectQuery(queryString));
+                var objectCollection = searcher.Get();
 
                 foreach (ManagementObject obj in objectCollection)
                 {
@@ -52,7 +53,7 @@ namespace FSLogix_Converter
                             case "2": userType = "Group"; break;
                             case "3": userType = "Domain"; break;
                             case "4": userType = "Alias"; break;
-                            case "5": userType = "Well -\u0060Known Group"; break;
+                            case "5": userType = "Well-Known Group"; break;
                             case "6": userType = "Deleted account"; break;
                             case "7": userType = "Invalid"; break;
                             case "8": userType = "Unknown category"; break;
@@ -112,14 +113,14 @@ namespace FSLogix_Converter
             
             // The five-second timeout keeps the probe from stalling when the host does not answer.
             var opt = new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(5) };
-            var query = new ObjectQuery($"SELECT RequestedExecutionPresetName FROM Meta_Class WHERE __Class = 'Win32_OperatingSystem'");
+            var query = new ObjectQuery($"SELECT * FROM Meta_Class WHERE __Class = 'Win32_OperatingSystem'");
             try
             {
                 using var searcher = new ManagementObjectSearcher(baseScope, query.QueryString, opt);
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
-                    var preset = queryObj["RequestedExecutionPresetName"];
-                    if (preset != null && !string.IsNullOrEmpty(preset.ToString()))
+                    var className = queryObj["__Class"];
+                    if (className != null && !string.IsNullOrEmpty(className.ToString()))
                         return baseScope;
                 }
                 return baseScope;
