@@ -168,7 +168,7 @@ namespace FSLogix_Converter
 
                 DebugConsole.WriteLine($"Copying {totalItems} Files... ");
                 CopyAll(di, target, ref copiedItems, totalItems);
-                DebugConsole.WriteLine($"\nFinished Copying!");
+                DebugConsole.WriteLine("\nFinished Copying!");
             }
 
             DebugConsole.WriteLine($"Parsing Active Directory attributes for {FullUserName}...");
@@ -209,13 +209,13 @@ namespace FSLogix_Converter
                     ProfileList.ChangeDriveDisplayNameReg(DiskUtil.DriveLetter);
                     DebugConsole.WriteLine($"Restoring {totalItems} to Profile-Container...");
                     CopyAll(source, targetDir, ref copiedItems, totalItems);
-                    DebugConsole.WriteLine($"\nCopying Done, Unmounting container...");
+                    DebugConsole.WriteLine("\nCopying Done, Unmounting container...");
                     // Short pause before unmounting.
                     Thread.Sleep(650);
                 }
                 else
                 {
-                    DebugConsole.WriteLine($"Failed to find drive letter, unmounting container...");
+                    DebugConsole.WriteLine("Failed to find drive letter, unmounting container...");
                     DiskUtil.UnMountDisk();
                     Thread.Sleep(650);
                 }
@@ -228,7 +228,7 @@ namespace FSLogix_Converter
                 }
                 catch (Exception e)
                 {
-                    DebugConsole.WriteLine($"Failed to unmount disk: {e.ToString()}", color: ConsoleColor.Red);
+                    DebugConsole.WriteLine($"Failed to unmount disk: {e}", color: ConsoleColor.Red);
                     return;
                 }
 
@@ -246,32 +246,32 @@ namespace FSLogix_Converter
 
                 // Both outcomes end with exit code 0, so callers cannot tell from the exit code
                 // whether registration worked.
-                if (FSLogixRegistry.Populate(Program.TargetUser.Sid, $"{Program.TargetUser.Username}", $@"{Program.TargetDir}\Profile_{sam}.VHD"))
+                if (FSLogixRegistry.Populate(TargetUser.Sid, TargetUser.Username, $@"{TargetDir}\Profile_{sam}.VHD"))
                 {
                     DebugConsole.WriteLine($"Migrated profile path configured to {matchedPath}\\Profile_{sam}.cVHD");
-                    DebugConsole.WriteLine($"Migration Complete!");
+                    DebugConsole.WriteLine("Migration Complete!");
                     Thread.Sleep(320);
                     Environment.Exit(0);
                 }
                 else
                 {
-                    DebugConsole.WriteLine($"Failed to configure registry...", color: ConsoleColor.Red);
+                    DebugConsole.WriteLine("Failed to configure registry...", color: ConsoleColor.Red);
                     Thread.Sleep(320);
                     Environment.Exit(0);
                 }
             }
             else
             {
-                if (FSLogixRegistry.Populate(Program.TargetUser.Sid, $"{Program.TargetUser.Username}", $@"{TargetDir}"))
+                if (FSLogixRegistry.Populate(TargetUser.Sid, TargetUser.Username, TargetDir))
                 {
                     DebugConsole.WriteLine($"Converted profile path configured to {matchedPath}\\{matchedPath[(matchedPath.IndexOf('\\') + 1)..]}_{DiskUtil.GetVolumeSerialByLetter(matchedPath[0]).ToString("x")}");
-                    DebugConsole.WriteLine($"Migration Complete!");
+                    DebugConsole.WriteLine("Migration Complete!");
                     Thread.Sleep(320);
                     Environment.Exit(0);
                 }
                 else
                 {
-                    DebugConsole.WriteLine($"Failed to configure registry...", color: ConsoleColor.Red);
+                    DebugConsole.WriteLine("Failed to configure registry...", color: ConsoleColor.Red);
                     Thread.Sleep(320);
                     Environment.Exit(0);
                 }
