@@ -139,7 +139,7 @@ namespace FSLogix_Converter
                 CreateDynamicDisk = true;
                 TargetDir = Path.GetDirectoryName(TargetDir);
             }
-            else if (args.Length == 4)
+            else
             {
                 TargetDir = args[3];
             }
@@ -235,10 +235,7 @@ namespace FSLogix_Converter
                 // The credentials are checked only after the copy and unmount, so a wrong password
                 // leaves the container filled but not registered.
                 var sam = NetUser.TestCredentials(FullUserName, args[1]);
-                if (sam != null)
-                {
-                }
-                else
+                if (sam == null)
                 {
                     DebugConsole.WriteLine($"Failed to authenticate {FullUserName}! Make sure the correct Password was given!");
                     return;
