@@ -79,9 +79,6 @@ namespace FSLogix_Converter
 
         public static bool IsHostThisMachine(string host)
         {
-            if (host is null)
-                return true;
-
             if (string.IsNullOrEmpty(host))
                 return true;
 
@@ -103,9 +100,6 @@ namespace FSLogix_Converter
         /// </summary>
         public static string GetBestManagementScope(string host)
         {
-            if (host is null)
-                host = System.Net.Dns.GetHostName();
-
             if (string.IsNullOrEmpty(host))
                 host = System.Net.Dns.GetHostName();
 
@@ -113,10 +107,9 @@ namespace FSLogix_Converter
             
             // The five-second timeout keeps the probe from stalling when the host does not answer.
             var opt = new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(5) };
-            var query = new ObjectQuery($"SELECT * FROM Meta_Class WHERE __Class = 'Win32_OperatingSystem'");
             try
             {
-                using var searcher = new ManagementObjectSearcher(baseScope, query.QueryString, opt);
+                using var searcher = new ManagementObjectSearcher(baseScope, "SELECT * FROM Meta_Class WHERE __Class = 'Win32_OperatingSystem'", opt);
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
                     var className = queryObj["__Class"];
