@@ -245,7 +245,7 @@ namespace FSLogix_Converter
                 // whether registration worked.
                 if (FSLogixRegistry.Populate(TargetUser.Sid, TargetUser.Username, $@"{TargetDir}\Profile_{sam}.VHD"))
                 {
-                    DebugConsole.WriteLine($"Migrated profile path configured to {matchedPath}\\Profile_{sam}.cVHD");
+                    DebugConsole.WriteLine($"Migrated profile path configured to {matchedPath}\\Profile_{sam}.VHD");
                     DebugConsole.WriteLine("Migration Complete!");
                     Thread.Sleep(320);
                     Environment.Exit(0);
