@@ -12,7 +12,7 @@ namespace FSLogix_Converter
     {
         /// <summary>
         /// Read by nothing in this file; the WMI query returns whatever account matches the
-        /// caption.
+        /// caption or SID.
         /// </summary>
         public const bool HideBuiltInAccounts = true;
         public const bool HideUnknownSiDs = true;
